@@ -657,14 +657,17 @@ namespace TransRtu
 				if (SessionState.ParseMode == 1)
 				{
 					array = new byte[unchecked(Information.UBound(Data, 1) + 1)];
-					byte b = (byte)Math.Round(Conversion.Val(RuntimeHelpers.GetObjectValue(Data[num])));
-					if (b <= byte.MaxValue && b >= 0)
+					for (; num <= Information.UBound(Data, 1); num = (short)unchecked(num + 1))
 					{
-						array[num] = b;
-					}
-					else
-					{
-						return -10;
+						byte b = (byte)Math.Round(Conversion.Val(RuntimeHelpers.GetObjectValue(Data[num])));
+						if (b <= byte.MaxValue && b >= 0)
+						{
+							array[num] = b;
+						}
+						else
+						{
+							return -10;
+						}
 					}
 				}
 				if (SessionState.ParseMode == 2)
@@ -921,14 +924,17 @@ namespace TransRtu
 				if (SessionState.ParseMode == 1)
 				{
 					array = new byte[unchecked(Information.UBound(Data, 1) + 1)];
-					byte b = (byte)Math.Round(Conversion.Val(RuntimeHelpers.GetObjectValue(Data[num])));
-					if (b <= byte.MaxValue && b >= 0)
+					for (; num <= Information.UBound(Data, 1); num = (short)unchecked(num + 1))
 					{
-						array[num] = b;
-					}
-					else
-					{
-						return -10;
+						byte b = (byte)Math.Round(Conversion.Val(RuntimeHelpers.GetObjectValue(Data[num])));
+						if (b <= byte.MaxValue && b >= 0)
+						{
+							array[num] = b;
+						}
+						else
+						{
+							return -10;
+						}
 					}
 				}
 				if (SessionState.ParseMode == 2)
