@@ -34,7 +34,7 @@ namespace ClientContext
 		internal static bool IsValidIp(string ip)
 		{
 			string[] parts = (ip ?? "").Split('.');
-			return parts.Length == 4 && parts.All(p => p.Length > 0 && p.Length <= 3 && p.All(char.IsDigit) && int.Parse(p) <= 255);
+			return parts.Length == 4 && parts.All(p => p.Length > 0 && p.Length <= 3 && p.All(c => c >= '0' && c <= '9') && int.Parse(p) <= 255);
 		}
 
 		internal static bool PingHost(string ip, int timeout)
@@ -85,14 +85,11 @@ namespace ClientContext
 		{
 			string[] pieces = text.Split(new[] { separator }, StringSplitOptions.None);
 			byte[] bytes = new byte[count == 0 ? pieces.Length : Math.Min(count, pieces.Length)];
-			checked
+			for (int i = 0; i < bytes.Length; i++)
 			{
-				for (int i = 0; i < bytes.Length; i++)
+				if (!byte.TryParse(pieces[i], NumberStyles.AllowHexSpecifier, null, out bytes[i]))
 				{
-					if (pieces[i].Length > 2 || !byte.TryParse(pieces[i], NumberStyles.AllowHexSpecifier, null, out bytes[i]))
-					{
-						return new byte[0];
-					}
+					return new byte[0];
 				}
 			}
 			return bytes;
